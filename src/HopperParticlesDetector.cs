@@ -1,4 +1,3 @@
-using agxSDK;
 using agxCollide;
 using AGXUnity.Model;
 using AGXUnity;
