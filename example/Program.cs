@@ -13,6 +13,7 @@ scene.Hopper.OnMassVariation += particles => Debug.Log($"[Hopper] particles in t
 agxTerrain.Terrain terrain1 = scene.Terrain1.Native;
 GranularBodySystem granular = terrain1.getSoilSimulationInterface().getGranularBodySystem();
 agxCollide.Space space = AGXUnity.Simulation.Instance.Native.getSpace();
+agxCollide.Geometry hopper = scene.Hopper.GetComponent<Shape>().NativeGeometry;
 for (int frame = 1; frame <= 3; frame++)
 {
     for (int i = 0; frame == 1 && i < 36; i++)
@@ -27,7 +28,7 @@ for (int frame = 1; frame <= 3; frame++)
     }
     for (int i = 0; i < frame; i++)
     {
-        space.getParticleGeometryContacts().Add(new ParticleGeometryContactPtr(granular.createParticle(), scene.Hopper.GetComponent<Shape>().NativeGeometry));
+        space.getParticleGeometryContacts().Add(new ParticleGeometryContactPtr(granular.createParticle(), hopper));
     }
     scene.RunFrame();
 }

@@ -64,11 +64,12 @@ namespace AGXUnity.Model
             {
                 if (native == null)
                 {
-                    int last = TerrainData.heightmapResolution - 1;
+                    TerrainData data = TerrainData;
+                    int last = data.heightmapResolution - 1;
                     double[,] heights = new double[last + 1, last + 1];
                     foreach ((int x, int y) in Cells())
                     {
-                        heights[x, y] = TerrainData.heights[last - y, last - x] * TerrainData.heightmapScale.y + MaximumDepth;
+                        heights[x, y] = data.heights[last - y, last - x] * data.heightmapScale.y + MaximumDepth;
                     }
                     native = new agxTerrain.Terrain(heights);
                 }
@@ -87,8 +88,9 @@ namespace AGXUnity.Model
 
         internal void WriteBack(agx.Vec2i index)
         {
-            int last = TerrainData.heightmapResolution - 1;
-            TerrainData.heights[last - index.y, last - index.x] = (float)((Native.getHeight(index) - MaximumDepth) / TerrainData.heightmapScale.y);
+            TerrainData data = TerrainData;
+            int last = data.heightmapResolution - 1;
+            data.heights[last - index.y, last - index.x] = (float)((Native.getHeight(index) - MaximumDepth) / data.heightmapScale.y);
         }
 
         IEnumerable<(int x, int y)> Cells()
