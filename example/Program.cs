@@ -10,22 +10,18 @@ scene.Manager.SubscribeToTerrainUpdates(
     terrainId => Debug.Log($"[DeformableTerrain] terrain {terrainId} reset"));
 scene.Hopper.OnMassVariation += particles => Debug.Log($"[Hopper] particles in the hopper: {particles}");
 
-agxTerrain.Terrain terrain1 = scene.Terrain1.Native;
-GranularBodySystem granular = terrain1.getSoilSimulationInterface().getGranularBodySystem();
+GranularBodySystem granular = scene.Terrain1.Native.getSoilSimulationInterface().getGranularBodySystem();
 agxCollide.Space space = AGXUnity.Simulation.Instance.Native.getSpace();
 agxCollide.Geometry hopper = scene.Hopper.GetComponent<Shape>().NativeGeometry;
 for (int frame = 1; frame <= 3; frame++)
 {
-    for (int i = 0; frame == 1 && i < 36; i++)
+    if (frame == 1)
     {
-        Vec2i vertex = new Vec2i(i / 6, i % 6);
-        terrain1.setHeight(vertex, terrain1.getHeight(vertex) - 1);
+        Scene.Lower(scene.Terrain1, 36);
     }
-    foreach (agxTerrain.Terrain terrain in new[] { terrain1, terrain1, scene.Terrain2.Native })
-    {
-        ParticlePtr particle = terrain.getSoilSimulationInterface().getGranularBodySystem().createParticle();
-        terrain.getToolCollection(scene.ShovelLoad.shovel.Native).getSoilParticleAggregate().getInnerBodyParticles().Add(particle);
-    }
+    scene.PutIntoShovel(scene.Terrain1);
+    scene.PutIntoShovel(scene.Terrain1);
+    scene.PutIntoShovel(scene.Terrain2);
     for (int i = 0; i < frame; i++)
     {
         space.getParticleGeometryContacts().Add(new ParticleGeometryContactPtr(granular.createParticle(), hopper));

@@ -56,6 +56,23 @@ public class Scene
         SendMessage("Update");
     }
 
+    // Plays the physics: lowers the first vertices of a terrain, row by row, by 8 m.
+    public static void Lower(DeformableTerrain terrain, int vertices)
+    {
+        for (int i = 0; i < vertices; i++)
+        {
+            agx.Vec2i vertex = new agx.Vec2i(i / 33, i % 33);
+            terrain.Native.setHeight(vertex, terrain.Native.getHeight(vertex) - 8);
+        }
+    }
+
+    // Plays the physics: a new particle of the terrain enters the shovel's soil aggregate on it.
+    public void PutIntoShovel(DeformableTerrain terrain)
+    {
+        agx.ParticlePtr particle = terrain.Native.getSoilSimulationInterface().getGranularBodySystem().createParticle();
+        terrain.Native.getToolCollection(ShovelLoad.shovel.Native).getSoilParticleAggregate().getInnerBodyParticles().Add(particle);
+    }
+
     static void SendMessage(string methodName)
     {
         foreach (Transform transform in Object.FindObjectsOfType<Transform>())

@@ -54,8 +54,8 @@ public class DeformableTerrainManagerTests : SceneTest
     {
         List<int> resets = new();
         Manager.OnTerrainReset += resets.Add;
-        Lower(scene.Terrain1, 40);
-        Lower(scene.Terrain2, 40);
+        Scene.Lower(scene.Terrain1, 40);
+        Scene.Lower(scene.Terrain2, 40);
         Simulation.Instance.DoStep();
 
         Manager.ResetDeformableTerrainHeights(1);
@@ -93,7 +93,7 @@ public class DeformableTerrainManagerTests : SceneTest
     {
         List<int> resets = new();
         Manager.OnTerrainReset += resets.Add;
-        Lower(scene.Terrain2, 40);
+        Scene.Lower(scene.Terrain2, 40);
         Simulation.Instance.DoStep();
 
         string refused = Output(Manager.ResetAllDeformableTerrainHeights);
@@ -121,11 +121,11 @@ public class DeformableTerrainManagerTests : SceneTest
         List<(int, int)> reports = new();
         Action<int, List<(int x, int y, float height)>> handler = (id, vertices) => reports.Add((id, vertices.Count));
         Paths(parallel).SubscribeToTerrainUpdates(handler, id => { });
-        Lower(scene.Terrain1, 31);
-        Lower(scene.Terrain2, 30);
+        Scene.Lower(scene.Terrain1, 31);
+        Scene.Lower(scene.Terrain2, 30);
         Simulation.Instance.DoStep();
         Manager.UnsubscribeFromTerrainUpdates(handler, id => { });
-        Lower(scene.Terrain1, 31);
+        Scene.Lower(scene.Terrain1, 31);
         Simulation.Instance.DoStep();
 
         Assert.Equal(new[] { (1, 31) }, reports);
@@ -134,7 +134,7 @@ public class DeformableTerrainManagerTests : SceneTest
     [Theory, InlineData(true), InlineData(false)]
     public void GetModifiedVertices_GivesTheLastStepsNativeHeightsAsUnityHeights(bool parallel)
     {
-        Lower(scene.Terrain1, 31);
+        Scene.Lower(scene.Terrain1, 31);
         Simulation.Instance.DoStep();
 
         List<(int x, int y, float height)> vertices = Paths(parallel).GetModifiedVertices(1);
@@ -165,7 +165,7 @@ public class DeformableTerrainManagerTests : SceneTest
     [Fact]
     public void CloneTerrainStatus_GivesTheTargetTheSourcesStep()
     {
-        Lower(scene.Terrain1, 40);
+        Scene.Lower(scene.Terrain1, 40);
         Simulation.Instance.DoStep();
 
         Manager.CloneTerrainStatus(1, 2);

@@ -29,10 +29,9 @@ public class ParticleScriptsTests : SceneTest
     [Fact]
     public void ShovelLoad_CountsTheShovelsParticlesOnEachTerrain_EveryFrame()
     {
-        foreach (AGXUnity.Model.DeformableTerrain terrain in new[] { scene.Terrain1, scene.Terrain1, scene.Terrain2 })
-        {
-            terrain.Native.getToolCollection(scene.ShovelLoad.shovel.Native).getSoilParticleAggregate().getInnerBodyParticles().Add(new ParticlePtr());
-        }
+        scene.PutIntoShovel(scene.Terrain1);
+        scene.PutIntoShovel(scene.Terrain1);
+        scene.PutIntoShovel(scene.Terrain2);
 
         string printed = Output(scene.RunFrame);
 

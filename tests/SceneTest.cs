@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using agx;
-using AGXUnity.Model;
 using UnityEngine;
 using Xunit;
 
@@ -20,16 +18,6 @@ public abstract class SceneTest
             UnityEngine.Object.Destroy(transform.gameObject);
         }
         scene = new Scene();
-    }
-
-    // Plays the physics: lowers the first vertices of a terrain by 8 m.
-    protected static void Lower(DeformableTerrain terrain, int vertices)
-    {
-        for (int i = 0; i < vertices; i++)
-        {
-            Vec2i vertex = new Vec2i(i / 33, i % 33);
-            terrain.Native.setHeight(vertex, terrain.Native.getHeight(vertex) - 8);
-        }
     }
 
     protected static string Output(Action action)
