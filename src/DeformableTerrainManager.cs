@@ -146,6 +146,8 @@ public class DeformableTerrainManager : MonoBehaviour
             // TryAdd keeps the first height seen for a duplicated coordinate; which one comes
             // first is not fixed under Parallel.ForEach.
             ConcurrentDictionary<(int, int), float> heightUpdates = new ConcurrentDictionary<(int, int), float>();
+            // Unity's terrain data may only be read on the main thread, so the offset is taken here.
+            float offset = 20 / terrainData.size.y;
 
             Parallel.ForEach(modifiedVertices, vertex =>
             {
@@ -154,7 +156,7 @@ public class DeformableTerrainManager : MonoBehaviour
 
                 // The received height is shifted down by 20 world units, expressed as a fraction
                 // of the terrain's vertical size; with size.y = 40 that subtracts 0.5.
-                float newHeight = height - 20 / terrainData.size.y;
+                float newHeight = height - offset;
 
                 // Store the new height in a thread-safe way
                 heightUpdates.TryAdd((x, y), newHeight);
@@ -247,16 +249,16 @@ public class DeformableTerrainManager : MonoBehaviour
         {
             ConcurrentBag<(int terrainId, List<(int x, int y, float height)> modifiedVertices)> terrainUpdates = new();
 
-            // Only the vertex reads run in parallel; the events are raised afterwards on the
-            // calling thread, in no fixed terrain order.
-            Parallel.ForEach(DeformableTerrains.Keys, terrainId =>
+            // The terrains are read on the calling thread, since Unity's terrain data is main-thread
+            // only; GetModifiedVertices reads each one's vertices in parallel.
+            foreach (int terrainId in DeformableTerrains.Keys)
             {
                 List<(int, int, float)> modifiedVertices = GetModifiedVertices(terrainId);
                 if (modifiedVertices.Count > 0)
                 {
                     terrainUpdates.Add((terrainId, modifiedVertices));
                 }
-            });
+            }
 
             // Invoke events in the main thread to maintain thread safety
             foreach (var update in terrainUpdates)
@@ -609,9 +611,11 @@ public class DeformableTerrainManager : MonoBehaviour
                 modifiedVertices.Add((x, y, height));
             }
         }
-        // The overload used here subtracts the 20-unit offset from every loaded height, so a save
-        // followed by a load does not give back the saved values.
-        SetTerrainHeights(1, modifiedVertices);
+        // The saved heights are the live ones, so they are written back without the received
+        // vertices' offset.
+        float[,] heights = GetTerrainHeights(1);
+        modifiedVertices.ForEach(vertex => heights[vertex.x, vertex.y] = vertex.height);
+        SetTerrainHeights(1, heights);
 
     }
 
@@ -628,7 +632,9 @@ public class DeformableTerrainManager : MonoBehaviour
             return;
         }
         List<(int x, int y, float height)> modifiedVertices = DecompressModifiedVertices(File.ReadAllBytes(path));
-        SetTerrainHeights(1, modifiedVertices);
+        float[,] heights = GetTerrainHeights(1);
+        modifiedVertices.ForEach(vertex => heights[vertex.x, vertex.y] = vertex.height);
+        SetTerrainHeights(1, heights);
     }
 
 

@@ -175,7 +175,7 @@ public class DeformableTerrainManagerTests : SceneTest
     }
 
     [Theory, InlineData(true), InlineData(false)]
-    public void SavedTerrain1_LoadsBackThroughTheReceivedVerticesPath_AndAMissingFileLoadsNothing(bool compressed)
+    public void SavedTerrain1_LoadsBackAsSaved_AndAMissingFileLoadsNothing(bool compressed)
     {
         Action<string> save = compressed ? Manager.SaveTerrainStateCompress : Manager.SaveTerrainStateBinary;
         Action<string> load = compressed ? Manager.LoadTerrainStateDecompress : Manager.LoadTerrainStateBinary;
@@ -192,6 +192,6 @@ public class DeformableTerrainManagerTests : SceneTest
         load(path);
         File.Delete(path);
 
-        Assert.Equal(new[] { (3, 4, 0.9f - 0.5f) }, Manager.ModifiedVerticesSinceConnection(1));
+        Assert.Equal(new[] { (3, 4, 0.9f) }, Manager.ModifiedVerticesSinceConnection(1));
     }
 }
