@@ -225,20 +225,21 @@ public class DeformableTerrainManager : MonoBehaviour
         Terrains[terrainId].terrainData.SetHeights(0, 0, InitialHeights[terrainId]);
     }
     /// <summary>
-    /// Every subscribe adds another SimulationPost handler, so it must be paired with exactly one
-    /// unsubscribe, or vertices get reported more than once per step.
+    /// The SimulationPost handler is added once for all listeners and removed with the last one,
+    /// so each listener gets the vertices once per step.
     /// </summary>
     public void SubscribeToTerrainUpdates(Action<int, List<(int x, int y, float height)>> modifiedVerticesHandler, Action<int> resetHandler)
     {
+        Simulation.Instance.StepCallbacks.SimulationPost -= OnSimulationPost;
         Simulation.Instance.StepCallbacks.SimulationPost += OnSimulationPost;
         OnTerrainModified += modifiedVerticesHandler;
         OnTerrainReset += resetHandler;
     }
     public void UnsubscribeFromTerrainUpdates(Action<int, List<(int x, int y, float height)>> modifiedVerticesHandler, Action<int> resetHandler)
     {
-        Simulation.Instance.StepCallbacks.SimulationPost -= OnSimulationPost;
         OnTerrainModified -= modifiedVerticesHandler;
         OnTerrainReset -= resetHandler;
+        if (OnTerrainModified == null) Simulation.Instance.StepCallbacks.SimulationPost -= OnSimulationPost;
     }
 
     private void OnSimulationPost()

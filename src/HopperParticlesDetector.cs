@@ -39,9 +39,9 @@ public class HopperParticlesDetector : AGXParticlesDetector
                 agx.GranularBodySystem gs = terrain.Native.getSoilSimulationInterface().getGranularBodySystem();
                 agx.ParticlePtr particle = gs.getParticle(contact.getParticleId());
 
-                // A particle id of 1 marks one already counted; any other particle is counted
-                // once, tagged with 1, and then removed.
-                if (contact.getParticleId() == 1) //Particle in Hopper
+                // An id of uint.MaxValue, which no particle has, marks a contact already counted;
+                // any other particle is counted once, its contact tagged, and then removed.
+                if (contact.getParticleId() == uint.MaxValue) //Particle in Hopper
                 {
                     gs.removeParticle(particle);
                  
@@ -51,7 +51,7 @@ public class HopperParticlesDetector : AGXParticlesDetector
                 {
                     numOfParticles++;
                     CallOnMassVariation(numOfParticles);
-                    contact.setParticleId(1);
+                    contact.setParticleId(uint.MaxValue);
                     gs.removeParticle(particle);                                    
                     
                 }

@@ -9,7 +9,7 @@ using Xunit;
 public class ParticleScriptsTests : SceneTest
 {
     [Fact]
-    public void Hopper_CountsAndRemovesParticlesOnItsOwnGeometry_AndRemovesParticle1Uncounted()
+    public void Hopper_CountsOnceAndRemovesEachParticleOnItsOwnGeometry()
     {
         GranularBodySystem granular = scene.Terrain1.Native.getSoilSimulationInterface().getGranularBodySystem();
         ParticlePtr[] particles = { granular.createParticle(), granular.createParticle(), granular.createParticle(), granular.createParticle() };
@@ -22,7 +22,7 @@ public class ParticleScriptsTests : SceneTest
 
         scene.RunFrame();
 
-        Assert.Equal(new[] { 1, 2 }, counts);
+        Assert.Equal(new[] { 1, 2, 3 }, counts);
         Assert.Equal(new[] { false, false, true, false }, new[] { 0u, 1u, 2u, 3u }.Select(id => granular.getParticle(id) != null));
     }
 
