@@ -152,8 +152,6 @@ public class DeformableTerrainManager : MonoBehaviour
             Parallel.ForEach(modifiedVertices, vertex =>
             {
                 var (x, y, height) = vertex;
-                float currentHeight = terrainHeights[x, y];
-
                 // The received height is shifted down by 20 world units, expressed as a fraction
                 // of the terrain's vertical size; with size.y = 40 that subtracts 0.5.
                 float newHeight = height - offset;
@@ -177,7 +175,6 @@ public class DeformableTerrainManager : MonoBehaviour
             float[,] terrainHeights = terrainData.GetHeights(0, 0, terrainData.heightmapResolution, terrainData.heightmapResolution);
             foreach ((int x, int y, float height) in modifiedVertices)
             {
-                float dif = terrainHeights[x, y];
                 terrainHeights[x, y] = height - 20 / terrainData.size.y;
             }
             terrainData.SetHeights(0, 0, terrainHeights);
@@ -514,10 +511,9 @@ public class DeformableTerrainManager : MonoBehaviour
             {
                 Vector3 raycastOrigin = corner + Vector3.up * resetRaycastHeight;
                 Vector3 rayCastDirection = -Vector3.up;
-                float rayCastMaxDistance = resetRaycastMaxDistance;
                 // Only colliders on the P_Ground layer are tested, so a deformable terrain
                 // collider on any other layer never counts as under the vehicle.
-                if (Physics.Raycast(raycastOrigin, rayCastDirection, out RaycastHit hit, rayCastMaxDistance, terrainMask))
+                if (Physics.Raycast(raycastOrigin, rayCastDirection, out RaycastHit hit, resetRaycastMaxDistance, terrainMask))
                 {
                     if (hit.collider == deformableTerrainCollider)
                     {
