@@ -23,7 +23,7 @@ public class DeformableTerrainManager : MonoBehaviour
 
     const int modifiedVerticesThreshold = 30;
 
-    List<BoxCollider> uvColliders;
+    List<BoxCollider> userVehicleColliders;
 
     public int resetRaycastHeight = 0;
     public float resetRaycastMaxDistance = 10f;
@@ -60,7 +60,7 @@ public class DeformableTerrainManager : MonoBehaviour
                 }
             }
         }
-        // uvColliders stays null until the vehicle-ready callback runs, and the
+        // userVehicleColliders stays null until the vehicle-ready callback runs, and the
         // vehicle-over-terrain checks iterate over it.
         vehicleService.SubscribeVehicleReady(OnVehicleReady);
         terrainMask = LayerMask.GetMask("P_Ground");
@@ -70,7 +70,7 @@ public class DeformableTerrainManager : MonoBehaviour
     {
         if (vehicleService.MainVehicle != null)
         {
-            uvColliders = vehicleService.MainVehicle.Model3D.GetComponentsInChildren<BoxCollider>().Where(boxCollider => boxCollider.gameObject.layer == LayerMask.NameToLayer("P_UserVehicle")).ToList();
+            userVehicleColliders = vehicleService.MainVehicle.Model3D.GetComponentsInChildren<BoxCollider>().Where(boxCollider => boxCollider.gameObject.layer == LayerMask.NameToLayer("P_UserVehicle")).ToList();
 
         }
     }
@@ -504,9 +504,9 @@ public class DeformableTerrainManager : MonoBehaviour
     private bool IsVehicleOverDeformableTerrain(int terrainId)
     {
         TerrainCollider deformableTerrainCollider = DeformableTerrains[terrainId].GetComponentInChildren<DeformableTerrainDescriptor>().TerrainCollider;
-        foreach (BoxCollider uvCollider in uvColliders)
+        foreach (BoxCollider userVehicleCollider in userVehicleColliders)
         {
-            Vector3[] cornersCollider = GetBoxColliderBaseCorners(uvCollider);
+            Vector3[] cornersCollider = GetBoxColliderBaseCorners(userVehicleCollider);
             foreach (Vector3 corner in cornersCollider)
             {
                 Vector3 raycastOrigin = corner + Vector3.up * resetRaycastHeight;
