@@ -245,7 +245,7 @@ public class DeformableTerrainManager : MonoBehaviour
 
         if (isParallel)
         {
-            ConcurrentBag<(int terrainId, List<(int x, int y, float height)> modifiedVertices)> terrainUpdates = new();
+            List<(int terrainId, List<(int x, int y, float height)> modifiedVertices)> terrainUpdates = new();
 
             // The terrains are read on the calling thread, since Unity's terrain data is main-thread
             // only; GetModifiedVertices reads each one's vertices in parallel.
